@@ -10,7 +10,7 @@ internal sealed class InstallationRegistration
 {
     private readonly string key;
 
-    // A null key is the product's own entry; tests pass another.
+    // Main passes null: the product's own entry.
     public InstallationRegistration(string key)
     {
         this.key = key ?? @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Evdevel";

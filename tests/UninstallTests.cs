@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Microsoft.Win32;
 using Xunit;
 
 // Every test uses the product's own per-user entry, which the uninstaller's processes read too.
@@ -20,8 +19,7 @@ public sealed class UninstallTests : IDisposable
 
     public void Dispose()
     {
-        Directory.Delete(temp, true);
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Evdevel", false);
+        registration.Remove(temp);
     }
 
     private Process Start(string exe, string arguments)
