@@ -66,10 +66,10 @@ internal sealed class Uninstall : Form
     {
         registration.Remove(root);
         // Only a copied worker has a nonzero parent; it starts the cleanup step with its own
-        // parent id, and that step deletes the temporary helper after this process ends.
+        // id, and that step deletes the temporary helper after this process ends.
         if (parent != 0)
         {
-            Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, "/cleanup " + parent + registration.TestArguments)
+            Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, "/cleanup " + Process.GetCurrentProcess().Id + registration.TestArguments)
             {
                 UseShellExecute = false, CreateNoWindow = true
             });
